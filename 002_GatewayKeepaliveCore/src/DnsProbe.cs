@@ -186,7 +186,7 @@ public static class DnsProbe
             EnsureAvailable(data, offset, length);
             if (collectA && type == 1 && @class == 1 && length == 4)
             {
-                addresses.Add(new IPAddress(data.Slice(offset, 4)));
+                addresses.Add(new IPAddress(data.Slice(offset, 4).ToArray()));
             }
             offset += length;
         }
@@ -260,7 +260,7 @@ public static class DnsProbe
             client.Client.Bind(new IPEndPoint(sourceAddress, 0));
         }
         await client.ConnectAsync(endpoint, ct).ConfigureAwait(false);
-        await using NetworkStream stream = client.GetStream();
+        using NetworkStream stream = client.GetStream();
         var prefix = new byte[2];
         BinaryPrimitives.WriteUInt16BigEndian(prefix, checked((ushort)query.Length));
         await stream.WriteAsync(prefix, ct).ConfigureAwait(false);

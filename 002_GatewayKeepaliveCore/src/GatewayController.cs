@@ -412,7 +412,7 @@ public sealed class GatewayController : ITrayController
         NetworkSnapshot current;
         if (_store.Read<SwitchJournal>("switch-journal.json") is { } journal)
         {
-            current = await _switcher.RollbackAsync(journal, _stop.Token, forceSoftware: true).ConfigureAwait(false);
+            current = await _switcher.RollbackAsync(journal, _stop.Token, retainJournal: true).ConfigureAwait(false);
         }
         else
         {
@@ -543,7 +543,7 @@ public sealed class GatewayController : ITrayController
             LastEvent = _lastEvent,
             LastEventAt = _lastEventAt,
             ActivePath = status.Network is null
-                ? status.Mode == NetworkMode.Initial ? NetworkMode.Initial : NetworkMode.ExternalConfiguration
+                ? status.Mode == NetworkMode.Initializing ? NetworkMode.Initializing : NetworkMode.ExternalConfiguration
                 : Classify(status.Network)
         };
         _status = status;

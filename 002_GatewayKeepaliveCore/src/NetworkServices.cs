@@ -13,20 +13,23 @@ public interface INetworkBackend
     Task WriteDnsAsync(Guid adapterId, DnsConfiguration desired, CancellationToken cancellationToken);
     bool IsAdministrator { get; }
 
-    void ConfigureIdentity(AppSettings settings) { }
+    void ConfigureIdentity(AppSettings settings);
+}
 
-    async Task WriteRoutesGuardedAsync(NetworkSnapshot desired, NetworkSnapshot expected, CancellationToken cancellationToken)
+public static class NetworkBackendExtensions
+{
+    public static async Task WriteRoutesGuardedAsync(this INetworkBackend backend, NetworkSnapshot desired, NetworkSnapshot expected, CancellationToken cancellationToken)
     {
-        var current = await CaptureAsync(expected.Adapter.Id, cancellationToken);
+        var current = await backend.CaptureAsync(expected.Adapter.Id, cancellationToken);
         if (!NetworkComparison.SameConfiguration(expected, current)) throw new InvalidOperationException("路由写入前现场已变化，停止覆盖外部配置。");
-        await WriteRoutesAsync(desired, cancellationToken);
+        await backend.WriteRoutesAsync(desired, cancellationToken);
     }
 
-    async Task WriteDnsGuardedAsync(Guid adapterId, DnsConfiguration desired, NetworkSnapshot expected, CancellationToken cancellationToken)
+    public static async Task WriteDnsGuardedAsync(this INetworkBackend backend, Guid adapterId, DnsConfiguration desired, NetworkSnapshot expected, CancellationToken cancellationToken)
     {
-        var current = await CaptureAsync(adapterId, cancellationToken);
+        var current = await backend.CaptureAsync(adapterId, cancellationToken);
         if (!NetworkComparison.SameConfiguration(expected, current)) throw new InvalidOperationException("DNS 写入前现场已变化，停止覆盖外部配置。");
-        await WriteDnsAsync(adapterId, desired, cancellationToken);
+        await backend.WriteDnsAsync(adapterId, desired, cancellationToken);
     }
 }
 

@@ -3,5 +3,5 @@ namespace GatewayKeepalive.Core;
 public sealed record SessionState(
     NetworkSnapshot Baseline,
     NetworkSnapshot Expected,
-    DnsConfiguration DirectDns,
+    DnsConfiguration? DirectDns,
     string SettingsFingerprint = "");

@@ -17,7 +17,7 @@ public sealed class SwitchService(
         AppSettings settings,
         NetworkSnapshot before,
         bool proxy,
-        DnsConfiguration? directDns)
+        DnsConfiguration? directDns = null)
     {
         settings.Validate(true);
         if (!before.Adapter.Up)
