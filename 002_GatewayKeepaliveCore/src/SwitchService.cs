@@ -280,7 +280,7 @@ public sealed class SwitchService(
         }
     }
 
-    private static bool IsSameSubnet(Ipv4Address local, string address)
+    internal static bool IsSameSubnet(Ipv4Address local, string address)
     {
         if (local.PrefixLength is < 1 or > 32)
         {
