@@ -33,7 +33,7 @@ public static class DiagnosticCommands
             HealthReport? health = null;
             if (args.Contains("--dry-run") || args.Contains("--probe"))
             {
-                settings.Validate(enabled: true);
+                settings.Validate(requireConfigured: true);
                 var snapshot = await backend.CaptureAsync(settings.AdapterId);
                 var probe = new NetworkHealthProbe(backend.ValidateRoute);
                 if (args.Contains("--probe")) health = await probe.CheckAsync(settings, snapshot);

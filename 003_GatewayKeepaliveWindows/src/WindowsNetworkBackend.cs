@@ -18,7 +18,7 @@ public sealed class WindowsNetworkBackend : INetworkBackend {
         get { using var i = WindowsIdentity.GetCurrent(); return new WindowsPrincipal(i).IsInRole(WindowsBuiltInRole.Administrator); }
     }
 
-    public Task<IReadOnlyList<AdapterInfo>> ListAdaptersAsync(CancellationToken cancellationToken) {
+    public Task<IReadOnlyList<AdapterInfo>> ListAdaptersAsync(CancellationToken cancellationToken = default) {
         cancellationToken.ThrowIfCancellationRequested();
         var networks = GetNetworkIds();
         return Task.FromResult<IReadOnlyList<AdapterInfo>>(NetworkInterface.GetAllNetworkInterfaces()
@@ -27,7 +27,7 @@ public sealed class WindowsNetworkBackend : INetworkBackend {
             .OrderByDescending(x => x.Up).ThenBy(x => x.Name).ToArray());
     }
 
-    public Task<NetworkSnapshot> CaptureAsync(Guid adapterId, CancellationToken cancellationToken) {
+    public Task<NetworkSnapshot> CaptureAsync(Guid adapterId, CancellationToken cancellationToken = default) {
         cancellationToken.ThrowIfCancellationRequested();
         var ni = NetworkInterface.GetAllNetworkInterfaces().SingleOrDefault(x => Guid.TryParse(x.Id, out var id) && id == adapterId)
             ?? throw new InvalidOperationException("找不到已选择的网卡。");
@@ -104,7 +104,7 @@ public sealed class WindowsNetworkBackend : INetworkBackend {
     };
     void DemandAdministrator() { if (!IsAdministrator) throw new UnauthorizedAccessException("网络写入需要管理员权限。"); }
     static RouteEntry ToModel(NativeMethods.ForwardRow r) => new(r.NextHop.Ip, r.Metric, r.InterfaceLuid, r.InterfaceIndex, r.Protocol, r.ValidLifetime, r.PreferredLifetime, r.Publish != 0, r.Immortal != 0);
-    static string[] ParseServers(string? value) => (value ?? "").Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+    static string[] ParseServers(string? value) => (value ?? "").Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries)
         .Where(x => IPAddress.TryParse(x, out var i) && i.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToArray();
     AdapterInfo Describe(NetworkInterface ni, Dictionary<Guid, string> networks) {
         var properties = ni.GetIPProperties(); var index = properties.GetIPv4Properties().Index;
