@@ -243,8 +243,6 @@ internal static class Program
     /// </summary>
     private static void TryInitializeWinForms()
     {
-        try { Application.SetHighDpiMode(HighDpiMode.PerMonitorV2); }
-        catch (Exception ex) when (ex is InvalidOperationException or PlatformNotSupportedException) { /* A host or test runner already initialized WinForms. */ }
         try { Application.EnableVisualStyles(); }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or InvalidOperationException or TypeInitializationException) { /* Existing visual styles are acceptable when visual-style activation is unavailable. */ }
         try { Application.SetCompatibleTextRenderingDefault(false); }

@@ -19,14 +19,14 @@ internal sealed class StatusNotificationTracker
         var result = new List<StatusNotification>(2);
         var switchedAt = status.LastSwitchAt;
         var hasNewAutomaticSwitch =
-            status.Mode is NetworkMode.Bypass or NetworkMode.DirectFallback &&
+            status.Mode is NetworkMode.Proxy or NetworkMode.Direct &&
             switchedAt is not null &&
             switchedAt != _lastSwitchAt;
 
         var network = status.Network?.Adapter.NetworkFingerprint ?? "unknown";
-        var isFaultMode = status.Mode is NetworkMode.BypassGatewayUnreachable or
-            NetworkMode.AdapterDisconnected or
-            NetworkMode.ExternalNetworkConfiguration or
+        var isFaultMode = status.Mode is NetworkMode.Degraded or
+            NetworkMode.Disconnected or
+            NetworkMode.ExternalConfiguration or
             NetworkMode.RecoveryRequired;
         var faultKey = isFaultMode ? $"fault:{status.Mode}:{network}" : null;
 
@@ -56,7 +56,7 @@ internal sealed class StatusNotificationTracker
             var key = SwitchKey(status, switchedAt.Value);
             if (Mark(key))
             {
-                var title = status.Mode == NetworkMode.Bypass
+                var title = status.Mode == NetworkMode.Proxy
                     ? "已切换到旁路由"
                     : "已切换到主路由直连";
                 var target = status.Network?.Gateway ?? "网关已更新";
@@ -81,8 +81,8 @@ internal sealed class StatusNotificationTracker
                 var (title, icon) = status.Mode switch
                 {
                     NetworkMode.RecoveryRequired => ("需要恢复网络配置", ToolTipIcon.Error),
-                    NetworkMode.ExternalNetworkConfiguration => ("检测到外部网络配置", ToolTipIcon.Warning),
-                    NetworkMode.AdapterDisconnected => ("目标网卡未连接", ToolTipIcon.Error),
+                    NetworkMode.ExternalConfiguration => ("检测到外部网络配置", ToolTipIcon.Warning),
+                    NetworkMode.Disconnected => ("目标网卡未连接", ToolTipIcon.Error),
                     _ => ("网络持续异常", ToolTipIcon.Warning)
                 };
                 result.Add(new StatusNotification(faultKey, title, Clip(status.Message, 150), icon));

@@ -39,8 +39,8 @@ internal sealed class StatusPanelForm : FramelessForm
 
         _autoToggle = new ToggleSwitch { AccessibleName = "自动保活", TabStop = true };
         _autoToggle.UserToggled += (_, _) => PolicyRequested?.Invoke(_autoToggle.Checked
-            ? ControlPolicy.Automatic
-            : ControlPolicy.PausedObserveOnly);
+            ? ControlPolicy.Auto
+            : ControlPolicy.Paused);
         _toolTip.SetToolTip(_autoToggle, "启用或暂停自动切换；手动固定请在托盘右键菜单选择");
         Controls.Add(_autoToggle);
 
@@ -101,7 +101,7 @@ internal sealed class StatusPanelForm : FramelessForm
         _status = status ?? AppStatus.Initial;
         _notice = null;
         _noticeIsError = false;
-        _autoToggle.Checked = _status.Policy == ControlPolicy.Automatic;
+        _autoToggle.Checked = _status.Policy == ControlPolicy.Auto;
         _diagnosticsToggle.Summary = DiagnosticsSummary();
         UpdateConfigurationState();
         Relayout(keepBottom: Visible);
@@ -184,12 +184,6 @@ internal sealed class StatusPanelForm : FramelessForm
         Relayout();
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
-    {
-        base.OnDpiChanged(e);
-        Relayout(keepBottom: Visible);
-    }
-
     private void Relayout(bool keepBottom = false)
     {
         var previousBottom = Bottom;
@@ -221,7 +215,7 @@ internal sealed class StatusPanelForm : FramelessForm
     }
 
     private bool IsUnconfigured() =>
-        _status.Network is null && _status.Mode == NetworkMode.Unconfigured;
+        _status.Network is null && _status.Mode == NetworkMode.Initializing;
 
     private void UpdateConfigurationState()
     {
@@ -290,8 +284,8 @@ internal sealed class StatusPanelForm : FramelessForm
         var title = ActivePathName(displayMode);
         var titleColor = displayMode switch
         {
-            NetworkMode.Recovering => UiTheme.Warning,
-            NetworkMode.Unconfigured or NetworkMode.Disconnected => UiTheme.Muted,
+            NetworkMode.Switching => UiTheme.Warning,
+            NetworkMode.Initializing or NetworkMode.Disconnected => UiTheme.Muted,
             NetworkMode.RecoveryRequired => UiTheme.Danger,
             _ => UiTheme.Text
         };
@@ -316,15 +310,15 @@ internal sealed class StatusPanelForm : FramelessForm
         textX += UiTheme.S(this, 17);
         var routeText = displayMode switch
         {
-            NetworkMode.Primary => "旁路由",
-            NetworkMode.Takeover => "主路由",
-            NetworkMode.ExternalNetwork => "外部路由",
-            NetworkMode.Recovering => "切换中",
+            NetworkMode.Proxy => "旁路由",
+            NetworkMode.Direct => "主路由",
+            NetworkMode.ExternalConfiguration => "外部路由",
+            NetworkMode.Switching => "切换中",
             NetworkMode.Disconnected => "未连接",
-            NetworkMode.Unconfigured => "等待接管",
+            NetworkMode.Initializing => "等待接管",
             _ => "当前路由"
         };
-        var routeColor = displayMode is NetworkMode.Primary or NetworkMode.Takeover
+        var routeColor = displayMode is NetworkMode.Proxy or NetworkMode.Direct
             ? UiTheme.Accent
             : UiTheme.Muted;
         UiTheme.DrawText(graphics, routeText, UiTheme.SmallBold, routeColor, new Rectangle(textX, pathY, UiTheme.S(this, 62), UiTheme.S(this, 18)), TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
@@ -342,9 +336,9 @@ internal sealed class StatusPanelForm : FramelessForm
         UiTheme.DrawText(graphics, "自动保活", UiTheme.BodyBold, UiTheme.Text, new Rectangle(pad, top, UiTheme.S(this, 86), UiTheme.S(this, 20)), TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
         UiTheme.DrawText(graphics, PolicyHint(), UiTheme.Small, UiTheme.Muted, new Rectangle(pad, top + UiTheme.S(this, 19), width - pad * 2 - UiTheme.S(this, 155), UiTheme.S(this, 17)), TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis);
         var state = PolicyStateText();
-        var stateColor = _status.Policy == ControlPolicy.Automatic
+        var stateColor = _status.Policy == ControlPolicy.Auto
             ? UiTheme.Accent
-            : _status.Policy == ControlPolicy.PausedObserveOnly
+            : _status.Policy == ControlPolicy.Paused
                 ? UiTheme.Muted
                 : UiTheme.Text;
         UiTheme.DrawText(graphics, state, UiTheme.Small, stateColor, new Rectangle(width - pad - UiTheme.S(this, 132), top + UiTheme.S(this, 8), UiTheme.S(this, 82), UiTheme.S(this, 22)), TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.Right | TextFormatFlags.EndEllipsis);
@@ -450,7 +444,7 @@ internal sealed class StatusPanelForm : FramelessForm
     }
 
     private NetworkMode ActivePath() =>
-        _status.ActivePath == NetworkMode.Unconfigured ? _status.Mode : _status.ActivePath;
+        _status.ActivePath == NetworkMode.Initializing ? _status.Mode : _status.ActivePath;
 
     private (string Text, Color Color) InternetStatus()
     {
@@ -475,12 +469,12 @@ internal sealed class StatusPanelForm : FramelessForm
 
     private static string ActivePathName(NetworkMode mode) => mode switch
     {
-        NetworkMode.Primary => "旁路由",
-        NetworkMode.Takeover => "主路由",
-        NetworkMode.Recovering => "切换中",
+        NetworkMode.Proxy => "旁路由",
+        NetworkMode.Direct => "主路由",
+        NetworkMode.Switching => "切换中",
         NetworkMode.Degraded => "网络异常",
         NetworkMode.Disconnected => "未连接",
-        NetworkMode.ExternalNetwork => "外部网络",
+        NetworkMode.ExternalConfiguration => "外部网络",
         NetworkMode.RecoveryRequired => "需要恢复",
         _ => "尚未配置"
     };
@@ -488,18 +482,18 @@ internal sealed class StatusPanelForm : FramelessForm
     private string PolicyHint() => _status.Policy switch
     {
         _ when IsUnconfigured() => "完成设置后可启用",
-        ControlPolicy.Automatic => "按健康检查自动选择路径",
-        ControlPolicy.PausedObserveOnly => "自动切换已暂停，仍在监测",
-        ControlPolicy.ForcedPrimaryPreview => "手动固定主路由；自动切换未启用",
+        ControlPolicy.Auto => "按健康检查自动选择路径",
+        ControlPolicy.Paused => "自动切换已暂停，仍在监测",
+        ControlPolicy.ForceDirect => "手动固定主路由；自动切换未启用",
         _ => "手动固定旁路由；自动切换未启用"
     };
 
     private string PolicyStateText() => _status.Policy switch
     {
         _ when IsUnconfigured() => "未启用",
-        ControlPolicy.Automatic => "已启用",
-        ControlPolicy.PausedObserveOnly => "已暂停",
-        ControlPolicy.ForcedPrimaryPreview => "固定主路由",
+        ControlPolicy.Auto => "已启用",
+        ControlPolicy.Paused => "已暂停",
+        ControlPolicy.ForceDirect => "固定主路由",
         _ => "固定旁路由"
     };
 
@@ -547,7 +541,7 @@ internal sealed class StatusPanelForm : FramelessForm
             return string.IsNullOrWhiteSpace(_status.Message) ? "网络状态异常" : _status.Message;
         }
 
-        if (_status.Mode == NetworkMode.ExternalNetwork)
+        if (_status.Mode == NetworkMode.ExternalConfiguration)
         {
             return string.IsNullOrWhiteSpace(_status.Message) ? "检测到外部网络配置" : _status.Message;
         }
