@@ -95,13 +95,13 @@ public sealed class HealthProbeTests : IDisposable
     [Fact]
     public async Task VerifyInternet_reflects_the_exit_check()
     {
-        Proxy("127.0.0.81");
-        _servers.Tcp("127.0.0.3", 443);
+        _servers.Tcp("127.0.0.83", 443);
+        var settings = Settings("127.0.0.81") with { TestHosts = ["127.0.0.83"] };
         var snapshot = Snapshot("127.0.0.81", "127.0.0.81");
 
-        Assert.True(await _probe.VerifyInternetAsync(Settings("127.0.0.81"), snapshot, CancellationToken.None));
-        Assert.False(await _probe.VerifyInternetAsync(Settings("127.0.0.81"), snapshot with { Routes = [] }, CancellationToken.None));
-        Assert.False(await _probe.VerifyInternetAsync(Settings("127.0.0.81") with { TestHosts = ["127.0.0.82"] }, snapshot, CancellationToken.None));
+        Assert.True(await _probe.VerifyInternetAsync(settings, snapshot, CancellationToken.None));
+        Assert.False(await _probe.VerifyInternetAsync(settings, snapshot with { Routes = [] }, CancellationToken.None));
+        Assert.False(await _probe.VerifyInternetAsync(settings with { TestHosts = ["127.0.0.82"] }, snapshot, CancellationToken.None));
     }
 
     [Fact]
