@@ -162,4 +162,44 @@ public sealed class TrayTests : IDisposable
             if (name != "settings") Assert.Equal(panel.Width, image.Width);
         }
     }
+
+    [Fact]
+    public void Logcheck_reports_the_preferred_folder_or_the_fallback_and_exits_zero()
+    {
+        Directory.CreateDirectory(_dir.Path);
+        (int Code, string Output) LogCheck(string dataHome)
+        {
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "GatewayKeepalive.exe")}\" --logcheck")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                StandardOutputEncoding = System.Text.Encoding.UTF8,
+            };
+            start.EnvironmentVariables["HOME"] = _dir.Path;
+            start.EnvironmentVariables["XDG_DATA_HOME"] = dataHome;
+            start.EnvironmentVariables["LC_ALL"] = "C.UTF-8";
+            using var process = Process.Start(start)!;
+            string output = process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(30000), "timed out");
+            return (process.ExitCode, output);
+        }
+        string Field(string output, string name) =>
+            output.Split('\n').Single(x => x.StartsWith(name + "=")).Substring(name.Length + 1).Trim();
+
+        var (code, output) = LogCheck(_dir.File("data"));
+        Assert.Equal(0, code);
+        Assert.Contains("结论=写入成功（首选目录）", output);
+        Assert.Contains("可写=True", output);
+        string log = Assert.Single(Directory.GetFiles(Path.Combine(_dir.File("data"), "GatewayKeepalive", "logs"), "gateway-*.log"));
+        Assert.Contains("日志自检", File.ReadAllText(log, System.Text.Encoding.UTF8));
+
+        File.WriteAllText(_dir.File("blocked"), "");
+        (code, output) = LogCheck(_dir.File("blocked"));
+        Assert.Equal(0, code);
+        Assert.Contains("可写=False", output);
+        Assert.Contains("结论=写入成功（首选目录失败，已回退）", output);
+        string actual = Field(output, "实际目录");
+        Assert.NotEqual(Field(output, "首选目录"), actual);
+        Assert.StartsWith(_dir.Path + Path.DirectorySeparatorChar, Path.GetFullPath(actual));
+    }
 }
