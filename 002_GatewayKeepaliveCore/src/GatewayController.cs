@@ -460,27 +460,35 @@ public sealed class GatewayController : ITrayController
             }
             return Task.CompletedTask;
         }).ConfigureAwait(false);
-        if (_settings.RestoreOnExit)
+        try
         {
-            var recovery = _session is not null ||
-                           _store.Read<SwitchJournal>("switch-journal.json") is not null;
-            if (recovery)
+            if (_settings.RestoreOnExit)
             {
-                await RestoreAsync().ConfigureAwait(false);
-                if (_session is not null && !NetworkComparison.SameConfiguration(
-                        _session.Expected, _session.Baseline))
+                var recovery = _session is not null ||
+                               _store.Read<SwitchJournal>("switch-journal.json") is not null;
+                if (recovery)
                 {
                     await RestoreAsync().ConfigureAwait(false);
+                    if (_session is not null && !NetworkComparison.SameConfiguration(
+                            _session.Expected, _session.Baseline))
+                    {
+                        await RestoreAsync().ConfigureAwait(false);
+                    }
                 }
             }
         }
-        _stop.Cancel();
-        if (_loop is not null) await _loop.ConfigureAwait(false);
-        // Taking the gate waits out any locked work still running, so once _stopped is set every
-        // later Locked call skips its work.
-        await _gate.WaitAsync().ConfigureAwait(false);
-        try { _stopped = true; }
-        finally { _gate.Release(); }
+        finally
+        {
+            // A failed restore still ends the loop and marks the controller stopped, and its
+            // exception then reaches the caller.
+            _stop.Cancel();
+            if (_loop is not null) await _loop.ConfigureAwait(false);
+            // Taking the gate waits out any locked work still running, so once _stopped is set every
+            // later Locked call skips its work.
+            await _gate.WaitAsync().ConfigureAwait(false);
+            try { _stopped = true; }
+            finally { _gate.Release(); }
+        }
     }
 
     /// <summary>
