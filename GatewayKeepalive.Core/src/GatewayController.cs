@@ -212,14 +212,14 @@ public sealed class GatewayController : ITrayController
         // snapshot and the journal's intended snapshot match the live network. Otherwise the
         // status reports Paused and RecoveryRequired, though the saved settings are not changed
         // here.
-        var journal = _store.Read<SwitchJournal>("switch-journal.json");
+        var journal = _store.Read<SwitchJournal>(SwitchService.JournalFile);
         if (journal is not null)
         {
             if (journal.Stage == "Verified" && _session is not null &&
                 NetworkComparison.SameConfiguration(_session.Expected, current) &&
                 NetworkComparison.SameConfiguration(journal.Intended, current))
             {
-                _store.Delete("switch-journal.json");
+                _store.Delete(SwitchService.JournalFile);
             }
             else
             {
@@ -290,7 +290,7 @@ public sealed class GatewayController : ITrayController
     public Task SaveSettingsAsync(AppSettings settings) => Locked(async () =>
     {
         settings.Validate(true);
-        if (_store.Read<SwitchJournal>("switch-journal.json") is not null)
+        if (_store.Read<SwitchJournal>(SwitchService.JournalFile) is not null)
             throw new RecoveryRequiredException("请先恢复未完成的切换。");
         _backend.ConfigureIdentity(settings);
         var current = await _backend.CaptureAsync(settings.AdapterId, _stop.Token).ConfigureAwait(false);
@@ -299,13 +299,13 @@ public sealed class GatewayController : ITrayController
         // While the session still matches the live network, its original baseline is kept, so
         // saving again after a switch does not record the switched state as the pre-takeover
         // snapshot.
-        var sameRollback = _session is not null &&
-                           NetworkComparison.SameConfiguration(_session.Expected, current);
-        var baseline = sameRollback ? _session!.Baseline : current;
+        var sessionMatches = _session is not null &&
+                             NetworkComparison.SameConfiguration(_session.Expected, current);
+        var baseline = sessionMatches ? _session!.Baseline : current;
         // Uses the live DNS only when the adapter is on the direct gateway, otherwise the
         // session's direct DNS if the session still matches. For example, on the proxy gateway
         // with no matching session the value is null, and preserving the original DNS is refused.
-        var existingDns = current.Gateway == settings.DirectGateway ? current.Dns : sameRollback ? _session!.DirectDns : null;
+        var existingDns = current.Gateway == settings.DirectGateway ? current.Dns : sessionMatches ? _session!.DirectDns : null;
         if (settings.PreserveOriginalDirectDns && existingDns is null)
         {
             throw new InvalidOperationException(
@@ -343,7 +343,7 @@ public sealed class GatewayController : ITrayController
         {
             throw new InvalidOperationException("请核对并重新保存设置后接管当前网络。");
         }
-        if (_store.Read<SwitchJournal>("switch-journal.json") is not null)
+        if (_store.Read<SwitchJournal>(SwitchService.JournalFile) is not null)
             throw new RecoveryRequiredException("请先处理未完成切换。");
         var settings = _settings with { Policy = policy };
         _store.Write("settings.json", settings);
@@ -369,7 +369,7 @@ public sealed class GatewayController : ITrayController
             var session = _session with { Expected = expected };
             _store.Write("session.json", session);
             _session = session;
-            _store.Delete("switch-journal.json");
+            _store.Delete(SwitchService.JournalFile);
             _lastSwitchAt = DateTimeOffset.Now;
             _policy.Switched();
             Publish(new AppStatus(proxy ? NetworkMode.Proxy : NetworkMode.Direct, _settings.Policy,
@@ -381,7 +381,7 @@ public sealed class GatewayController : ITrayController
             // stored settings too. Otherwise the mode is taken from the last expected snapshot,
             // and the exception is rethrown in both cases.
             _policy.Failed();
-            var recoveryRequired = exception is RecoveryRequiredException || _store.Read<SwitchJournal>("switch-journal.json") is not null;
+            var recoveryRequired = exception is RecoveryRequiredException || _store.Read<SwitchJournal>(SwitchService.JournalFile) is not null;
             if (recoveryRequired)
             {
                 var paused = _settings with { Policy = ControlPolicy.Paused };
@@ -410,7 +410,7 @@ public sealed class GatewayController : ITrayController
         _settings = paused;
         _policy.Reset();
         NetworkSnapshot current;
-        if (_store.Read<SwitchJournal>("switch-journal.json") is { } journal)
+        if (_store.Read<SwitchJournal>(SwitchService.JournalFile) is { } journal)
         {
             current = await _switcher.RollbackAsync(journal, _stop.Token, retainJournal: true).ConfigureAwait(false);
         }
@@ -437,7 +437,7 @@ public sealed class GatewayController : ITrayController
         _session = next;
         _sessionLoaded = true;
         // The journal is deleted only after the new session is on disk.
-        _store.Delete("switch-journal.json");
+        _store.Delete(SwitchService.JournalFile);
         _policy.Reset();
         Publish(new AppStatus(Classify(current), ControlPolicy.Paused, current,
             null, 0, 0, "配置已恢复并暂停自动切换", _lastSwitchAt));
@@ -465,7 +465,7 @@ public sealed class GatewayController : ITrayController
             if (_settings.RestoreOnExit)
             {
                 var recovery = _session is not null ||
-                               _store.Read<SwitchJournal>("switch-journal.json") is not null;
+                               _store.Read<SwitchJournal>(SwitchService.JournalFile) is not null;
                 if (recovery)
                 {
                     await RestoreAsync().ConfigureAwait(false);
