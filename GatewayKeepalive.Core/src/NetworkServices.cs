@@ -101,8 +101,7 @@ public sealed class FileLog
         lock (_gate)
         {
             _pending.Add(line);
-            const int limit = PendingLimit;
-            if (_pending.Count > limit) _pending.RemoveRange(0, _pending.Count - limit);
+            if (_pending.Count > PendingLimit) _pending.RemoveRange(0, _pending.Count - PendingLimit);
             TryFlush();
         }
     }
