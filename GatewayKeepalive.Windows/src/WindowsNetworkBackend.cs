@@ -113,7 +113,7 @@ public sealed class WindowsNetworkBackend : INetworkBackend {
             .Select(x => new Ipv4Address(x.Address.ToString(), x.PrefixLength)).ToArray();
         NativeMethods.InitializeIpInterfaceEntry(out var iface);
         iface.Family = 2; iface.InterfaceIndex = (uint)index;
-        var metric = (uint)(NativeMethods.GetIpInterfaceEntry(ref iface) == 0 ? (int)iface.Metric : -1);
+        var metric = NativeMethods.GetIpInterfaceEntry(ref iface) == 0 ? iface.Metric : uint.MaxValue;
         var fingerprint = "";
         networks.TryGetValue(id, out var network);
         var settings = _identitySettings;
