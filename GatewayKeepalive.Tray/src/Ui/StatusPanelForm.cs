@@ -196,17 +196,17 @@ internal sealed class StatusPanelForm : FramelessForm
         _diagnosticsToggle.Bounds = new Rectangle(pad, diagnosticsTop, content, UiTheme.S(this, 26));
         _diagnosticsToggle.Summary = DiagnosticsSummary();
         var rowCount = _diagnosticsExpanded ? Math.Clamp(_status.Health?.Checks.Length ?? 1, 1, 4) : 0;
-        _actionTop = diagnosticsTop + UiTheme.S(this, 32) + rowCount * UiTheme.S(this, 30) + (_diagnosticsExpanded ? UiTheme.S(this, 6) : UiTheme.S(this, 8));
+        _actionTop = diagnosticsTop + UiTheme.S(this, 32) + rowCount * UiTheme.S(this, DesignDetailRowHeight) + (_diagnosticsExpanded ? UiTheme.S(this, 6) : UiTheme.S(this, 8));
         var gap = UiTheme.S(this, 8);
         var chipWidth = (content - gap * 2) / 3;
         for (var i = 0; i < _actionButtons.Count; i++)
         {
             _actionButtons[i].Bounds = IsUnconfigured()
-                ? new Rectangle(pad, _actionTop, i == 0 ? content : 0, UiTheme.S(this, 30))
-                : new Rectangle(pad + i * (chipWidth + gap), _actionTop, chipWidth, UiTheme.S(this, 30));
+                ? new Rectangle(pad, _actionTop, i == 0 ? content : 0, UiTheme.S(this, DesignActionHeight))
+                : new Rectangle(pad + i * (chipWidth + gap), _actionTop, chipWidth, UiTheme.S(this, DesignActionHeight));
         }
 
-        var height = _actionTop + UiTheme.S(this, 30) + UiTheme.S(this, DesignHeaderTop);
+        var height = _actionTop + UiTheme.S(this, DesignActionHeight) + UiTheme.S(this, DesignHeaderTop);
         ClientSize = new Size(width, height);
         MinimumSize = new Size(width, height);
         MaximumSize = new Size(width, height);
@@ -402,14 +402,14 @@ internal sealed class StatusPanelForm : FramelessForm
         var start = _diagnosticsToggle.Bottom + UiTheme.S(this, 4);
         if (checks.Length == 0)
         {
-            UiTheme.DrawText(graphics, "尚未执行检测", UiTheme.Small, UiTheme.Muted, new Rectangle(pad, start, width - pad * 2, UiTheme.S(this, 30)), TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+            UiTheme.DrawText(graphics, "尚未执行检测", UiTheme.Small, UiTheme.Muted, new Rectangle(pad, start, width - pad * 2, UiTheme.S(this, DesignDetailRowHeight)), TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
             return;
         }
 
         var rows = checks.Take(4).ToArray();
         for (var index = 0; index < rows.Length; index++)
         {
-            var rowRect = new Rectangle(pad, start + index * UiTheme.S(this, 30), width - pad * 2, UiTheme.S(this, 30));
+            var rowRect = new Rectangle(pad, start + index * UiTheme.S(this, DesignDetailRowHeight), width - pad * 2, UiTheme.S(this, DesignDetailRowHeight));
             var item = rows[index];
             var color = UiTheme.CheckColor(item);
             var dotSize = UiTheme.S(this, 5);
